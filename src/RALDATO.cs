@@ -27,7 +27,7 @@ namespace WindowsFormsApp1
         {
 
             string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
-            System.IO.Directory.CreateDirectory(path + "\\CAREPLAN");
+            System.IO.Directory.CreateDirectory(Path.Combine(path, "CAREPLAN"));
 
             FormBorderStyle = FormBorderStyle.FixedDialog;
             try
@@ -141,7 +141,7 @@ namespace WindowsFormsApp1
 
         public void deletefiles()
         {
-            string docfilepath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop)+"\\CAREPLAN\\";
+            string docfilepath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop), "CAREPLAN");
             string[] files = System.IO.Directory.GetFiles(docfilepath);
 
             foreach (string t in files)
@@ -166,7 +166,7 @@ namespace WindowsFormsApp1
         public void downloaddoc(string url)
         {
             string Url = "https://docx.documents.example/" + url;
-            string docfilepath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop) + @"\\CAREPLAN";
+            string docfilepath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop), "CAREPLAN");
 
             string target = ResolveInFolder(docfilepath, url);
             if (target == null)
@@ -188,7 +188,7 @@ namespace WindowsFormsApp1
         public void downloaddoc2(string url)
         {
             string Url = "https://docx.documents.example/" + url;
-            string docfilepath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop) + @"\\CAREPLAN";
+            string docfilepath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop), "CAREPLAN");
 
             string target = ResolveInFolder(docfilepath, url);
             if (target == null)
