@@ -81,6 +81,8 @@ namespace WindowsFormsApp1
             form?.Invoke((Action)form.Close);
             foreach (string file in Directory.GetFiles(Site, "test-*"))
                 File.Delete(file);
+            if (Directory.Exists(Desktop))
+                Directory.Delete(Desktop, true);
         }
 
         [Fact]
