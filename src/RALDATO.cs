@@ -23,7 +23,7 @@ namespace WindowsFormsApp1
         private string Url = string.Empty;
         
         
-        private async void Form1_Load(object sender, EventArgs e)
+        private async void RALDATO_Load(object sender, EventArgs e)
         {
 
             string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop);
@@ -48,7 +48,7 @@ namespace WindowsFormsApp1
             Console.WriteLine(Environment.CurrentDirectory);
             var environment = await CoreWebView2Environment.CreateAsync("C:\\coddgpwebview\\coddgpwebview", tempWebCacheDir, options);
             await webView.EnsureCoreWebView2Async(environment);
-            webView.CoreWebView2.WebResourceResponseReceived += WebView21_WebResourceResponseReceived;
+            webView.CoreWebView2.WebResourceResponseReceived += WebView_WebResourceResponseReceived;
             webView.CoreWebView2.Navigate("https://apps.careportal.example");
 
             MaximizeBox = false;
@@ -80,7 +80,7 @@ namespace WindowsFormsApp1
             }
         }
 
-        private async  void WebView21_WebResourceResponseReceived(object sender, Microsoft.Web.WebView2.Core.CoreWebView2WebResourceResponseReceivedEventArgs e)
+        private async  void WebView_WebResourceResponseReceived(object sender, Microsoft.Web.WebView2.Core.CoreWebView2WebResourceResponseReceivedEventArgs e)
         {
             try
             {
@@ -125,7 +125,7 @@ namespace WindowsFormsApp1
 
         }
 
-        private void webView21_Click(object sender, EventArgs e)
+        private void webView_Click(object sender, EventArgs e)
         {
             Console.WriteLine("-----" + e);
         }
@@ -228,7 +228,7 @@ namespace WindowsFormsApp1
             this.webView.Size = new System.Drawing.Size(0, 0);
             this.webView.TabIndex = 0;
             this.webView.ZoomFactor = 1D;
-            this.webView.Click += new System.EventHandler(this.webView21_Click);
+            this.webView.Click += new System.EventHandler(this.webView_Click);
             // 
             // RALDATO
             // 
@@ -242,7 +242,7 @@ namespace WindowsFormsApp1
             this.Name = "RALDATO";
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "RALDATO";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.RALDATO_Load);
             ((System.ComponentModel.ISupportInitialize)(this.webView)).EndInit();
             this.ResumeLayout(false);
 
