@@ -57,15 +57,11 @@ namespace WindowsFormsApp1
             this.TopMost = true;
 
 
-            int formHeight = Height;
-            int formWidth = Width;
-
             this.Size = new Size((Screen.PrimaryScreen.Bounds.Width / 4)+40, Screen.PrimaryScreen.Bounds.Height);
 
             this.Location = new Point(Screen.PrimaryScreen.Bounds.Right - this.Width, Screen.PrimaryScreen.Bounds.Top);
 
-            Size size = new Size((Screen.PrimaryScreen.Bounds.Width / 4) + 30, Screen.PrimaryScreen.Bounds.Height - 80);
-            this.webView.Size = size;
+            this.webView.Size = new Size((Screen.PrimaryScreen.Bounds.Width / 4) + 30, Screen.PrimaryScreen.Bounds.Height - 80);
 
         }
 
@@ -90,9 +86,7 @@ namespace WindowsFormsApp1
 
                     Stream content = await e.Response.GetContentAsync();
                     TextReader tr = new StreamReader(content);
-                    string strTest = tr.ReadToEnd();
-
-                    var show_url = "Request URL =" + e.Request.Uri;
+                    tr.ReadToEnd();
 
                     webView.NavigationStarting += EnsureHttps;
 
@@ -147,7 +141,6 @@ namespace WindowsFormsApp1
             foreach (string t in files)
             {
                 System.IO.FileInfo file = new System.IO.FileInfo(t);
-                System.DateTime timeUtc = System.DateTime.Now;
                 System.Console.WriteLine(file.LastWriteTime.ToShortDateString()+"--"+ DateTime.Now.AddDays(0).ToShortDateString());
 
 

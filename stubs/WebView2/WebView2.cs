@@ -111,7 +111,6 @@ namespace Microsoft.Web.WebView2.Core
             view.ShowPage(new Uri(uri), Encoding.UTF8.GetString(content));
             WebResourceResponseReceived?.Invoke(view, new CoreWebView2WebResourceResponseReceivedEventArgs
             {
-                Request = new CoreWebView2WebResourceRequest { Uri = uri },
                 Response = new CoreWebView2WebResourceResponse { StatusCode = (int)response.StatusCode, content = content }
             });
         }
@@ -125,13 +124,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2WebResourceResponseReceivedEventArgs : EventArgs
     {
-        public CoreWebView2WebResourceRequest Request { get; internal set; }
         public CoreWebView2WebResourceResponse Response { get; internal set; }
-    }
-
-    public class CoreWebView2WebResourceRequest
-    {
-        public string Uri { get; internal set; }
     }
 
     public class CoreWebView2WebResourceResponse
