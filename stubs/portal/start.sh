@@ -12,7 +12,9 @@ cert-sync --user $certs/cert.pem >/dev/null
 for name in $names; do
   grep -q " $name" /etc/hosts || echo "127.0.0.1 $name" >> /etc/hosts
 done
-(exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null || { python3 server.py $certs > $certs/server.log 2>&1 & }
+# One server a machine, serving this checkout's site/: the one started before is replaced.
+[ -f $certs/server.pid ] && kill $(cat $certs/server.pid) 2>/dev/null && sleep 1
+python3 server.py $certs > $certs/server.log 2>&1 & echo $! > $certs/server.pid
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && exit 0; sleep 0.1; done
 echo "the stand-in server did not start: see $certs/server.log" >&2
 exit 1
